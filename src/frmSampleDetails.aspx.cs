@@ -894,6 +894,10 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                                                     catnode.ChildNodes.Remove(removenodes);
                                                                 }
                                                             }
+                                                            else
+                                                            {
+                                                                catnode.ChildNodes.Remove(removenodes);
+                                                            }
                                                         }
                                                         else
                                                         {
@@ -2899,9 +2903,8 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                     if (catnode.ChildNodes.Count > 0)
                                     {
                                         int p = 0;
-                                        // p advances only when a type is kept or has no stored
-                                        // rows. A removed type lets the next node slide into index
-                                        // p.
+                                        // p advances only when a type is kept. A removed type
+                                        // lets the next node slide into index p.
                                         while (catnode.ChildNodes.Count > 0 && catnode.ChildNodes.Count > p)
                                         {
                                             TreeNode removenodes = catnode.ChildNodes[p];
@@ -2920,7 +2923,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                                             // c advances only on a match. A removed parameter
                                                             // node lets the next node slide into index c, so
                                                             // each node is tested once against row rs.
-                                                            while (c < removenodes.ChildNodes.Count && ds.Tables[1].Rows.Count > 0)
+                                                            while (c < removenodes.ChildNodes.Count)
                                                             {
                                                                 
                                                                 TreeNode paranodes = removenodes.ChildNodes[c];
@@ -2963,7 +2966,6 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                                 }
                                                 else
                                                 {
-                                                    p++;
                                                     catnode.ChildNodes.Remove(removenodes);
                                                 }
                                             }
