@@ -6,8 +6,7 @@ cd "$(dirname "$0")"
 ./start.sh || exit 1
 dotnet test tests 2>&1 | tee .run/test.log
 rc=${PIPESTATUS[0]}
-total=$(grep -oE 'Total tests: [0-9]+|total: [0-9]+' .run/test.log | tail -1 | grep -oE '[0-9]+')
-failed=$(grep -oE '^ +Failed: [0-9]+|failed: [0-9]+|Failed: +[0-9]+' .run/test.log | tail -1 | grep -oE '[0-9]+')
-passed=$(grep -oE '^ +Passed: [0-9]+|succeeded: [0-9]+|Passed: +[0-9]+' .run/test.log | tail -1 | grep -oE '[0-9]+')
+failed=$(grep -oE 'Failed: +[0-9]+' .run/test.log | tail -1 | grep -oE '[0-9]+')
+passed=$(grep -oE 'Passed: +[0-9]+' .run/test.log | tail -1 | grep -oE '[0-9]+')
 echo "${passed:-0} passed, ${failed:-0} failed"
 [ "$rc" -eq 0 ] && [ "${passed:-0}" -gt 0 ] && [ "${failed:-0}" -eq 0 ] || exit 1

@@ -210,7 +210,9 @@ BEGIN
 END//
 
 -- 1: set the type's quantity in the test (insert when missing); 2: rows (Quantity);
--- 3 and 4: scalar, the stored quantity, 0 when none.
+-- 3: scalar, the iterations stored for the type's parameters in the test (the save compares it
+-- with the new quantity for each parameter, after flag 1 has set it); 4: scalar, the type's
+-- quantity; 0 when none.
 CREATE PROCEDURE sp_tbSampleTestType(
   IN p_flag INT, IN p_TestID INT, IN p_TestTypeID INT, IN p_Quantity VARCHAR(20),
   OUT p_ResultId INT, OUT p_OutParaID VARCHAR(150), OUT p_OutParaTable VARCHAR(150))
@@ -222,7 +224,10 @@ BEGIN
     ON DUPLICATE KEY UPDATE Quantity = VALUES(Quantity);
   ELSEIF p_flag = 2 THEN
     SELECT Quantity FROM tbSampleTestType WHERE TestID = p_TestID AND TestTypeID = p_TestTypeID;
-  ELSEIF p_flag IN (3, 4) THEN
+  ELSEIF p_flag = 3 THEN
+    SELECT COALESCE(MAX(SampleIterationNo), 0) AS Quantity FROM tbSampleTestDetails
+    WHERE TestID = p_TestID AND TestTypeID = p_TestTypeID;
+  ELSEIF p_flag = 4 THEN
     SELECT COALESCE((SELECT Quantity FROM tbSampleTestType
                      WHERE TestID = p_TestID AND TestTypeID = p_TestTypeID), 0) AS Quantity;
   END IF;

@@ -115,7 +115,12 @@ class Browser
 
     public string Value(string id) => Fields().TryGetValue(id, out var v) ? v : null;
 
-    public bool Disabled(string id) => Attr(Tag(id), "disabled") != null;
+    /// <summary>Disabled, or marked so where Mono renders a disabled select with its class only.</summary>
+    public bool Disabled(string id) => Attr(Tag(id), "disabled") != null || Attr(Tag(id), "class") == "aspNetDisabled";
+
+    public string[] Options(string id) =>
+        Regex.Matches(Regex.Match(Html, "<select[^>]*id=\"" + id + "\".*?</select>", RegexOptions.Singleline).Value, "<option[^>]*value=\"([^\"]*)\"")
+            .Select(m => WebUtility.HtmlDecode(m.Groups[1].Value)).ToArray();
 
     /// <summary>The parameter names shown in a category tree, each with its checkbox state.</summary>
     public Dictionary<string, bool> Tree(string treeId)
