@@ -27,7 +27,7 @@ public class SampleDetailsTests
     [Fact]
     public void OpenShowsStoredValuesAndTreesCutToStoredParameters()
     {
-        var page = Open(Data.Item("Received", Data.SpecimenR, 2, Data.A1, Data.B1));
+        var page = Open(Data.Item("Received", Data.SpecimenR, 2, Data.A1));
         Assert.Equal("Item", page.Value("txtEditItemNm"));
         Assert.Equal("03/05/2026", page.Value("txtRegDate"));
         Assert.Equal(Data.Spec1Name, page.Value("txteditSpecification"));
@@ -35,8 +35,8 @@ public class SampleDetailsTests
         Assert.Equal(Data.SpecimenR.ToString(), page.Value("ddlSpcimenn"));
         Assert.Equal("2", page.Value("txtMechanicalTest_1"));
         var tree = page.Tree("trv1");
-        Assert.True(tree[Data.Name(Data.A1)] && tree[Data.Name(Data.B1)]);
-        Assert.False(tree.ContainsKey(Data.Name(Data.A2)) || tree.ContainsKey(Data.Name(Data.B2)));
+        Assert.Equal(new[] { "Mechanical Test", "Tensile", "Yield" }, tree.Keys);
+        Assert.DoesNotContain(false, tree.Values);
         Assert.Null(page.Tag("trv2"));
         Assert.Null(page.Tag("txtChemicalTest_2"));
     }
@@ -47,6 +47,7 @@ public class SampleDetailsTests
         var page = Open(Data.Item("Received", null, 1, Data.A1));
         page.Post("txteditSpecification", ("txteditSpecification", Data.Spec2Name), ("hdnSpecid", Data.Spec2.ToString()));
         Assert.Equal(new[] { "Select", "H1" }, page.Options("ddleditGrade"));
+        Assert.Equal(new[] { "Mechanical Test", "Tensile", "Yield" }, page.Tree("trv1").Keys);
     }
 
     [Fact]
