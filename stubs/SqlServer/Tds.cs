@@ -1,238 +1,101 @@
 // Stand-in for SQL Server, not SQL Server itself: a small TDS 7.4 server that hands the work to
-// MariaDB. This file holds the wire format: reading request payloads (RPC parameters with their
-// TYPE_INFO) and writing response tokens (COLMETADATA, ROW, DONE, RETURNVALUE, ERROR, ...).
+// MariaDB. This file holds the wire format: reading request payloads (RPC parameters of type int/smallint,
+// nvarchar and datetime) and writing response tokens (COLMETADATA, ROW, DONE, RETURNVALUE, ERROR, ...).
 using System.Buffers.Binary;
 using System.Globalization;
-using System.Numerics;
 using System.Text;
 
 namespace SqlServerStandIn;
 
-/// <summary>TDS type bytes used here (MS-TDS 2.2.5.4).</summary>
-static class TdsType
-{
-    public const byte Guid = 0x24, IntN = 0x26, DateN = 0x28, TimeN = 0x29, DateTime2N = 0x2A, DateTimeOffsetN = 0x2B,
-        Int1 = 0x30, Bit = 0x32, Int2 = 0x34, Int4 = 0x38, DateTim4 = 0x3A, Flt4 = 0x3B, Money = 0x3C, DateTime = 0x3D,
-        Flt8 = 0x3E, Money4 = 0x7A, Int8 = 0x7F,
-        Image = 0x22, Text = 0x23, NText = 0x63, BitN = 0x68, DecimalN = 0x6A, NumericN = 0x6C, FltN = 0x6D,
-        MoneyN = 0x6E, DateTimeN = 0x6F, BigVarBinary = 0xA5, BigVarChar = 0xA7, BigBinary = 0xAD, BigChar = 0xAF,
-        NVarChar = 0xE7, NChar = 0xEF;
-
-    public static bool IsChar(byte t) => t is BigVarChar or BigChar or NVarChar or NChar or Text or NText;
-    public static bool IsUnicode(byte t) => t is NVarChar or NChar or NText;
-}
-
 /// <summary>One parameter of an RPC request, decoded.</summary>
 sealed class RpcParam
 {
+    public const byte IntN = 0x26, DateTimeN = 0x6F, NVarChar = 0xE7; // the TDS types the callers send
     public string Name = "";
-    public byte Status;          // 0x01 fByRefValue (OUTPUT), 0x02 fDefaultValue
+    public bool IsOutput;
     public byte Type;
-    public int MaxLen;           // TYPE_INFO length (bytes; 0xFFFF = (max))
-    public byte Precision, Scale;
-    public object? Value;        // CLR value or null
-    public bool IsOutput => (Status & 0x01) != 0;
-
-    public string Describe()
-    {
-        var v = Value switch { null => "NULL", string s => "'" + (s.Length > 60 ? s[..60] + "..." : s) + "'", DateTime d => d.ToString("yyyy-MM-dd HH:mm:ss.fff"), _ => Convert.ToString(Value, CultureInfo.InvariantCulture) };
-        return $"{Name}[0x{Type:X2}/{MaxLen}{(IsOutput ? " OUT" : "")}]={v}";
-    }
+    public int MaxLen;           // TYPE_INFO length in bytes (nvarchar: 2 per character, 0xFFFF = (max))
+    public object? Value;        // int, short, string, DateTime or null
+    public override string ToString() => $"{Name}{(IsOutput ? " OUT" : "")}={Value ?? "NULL"}";
 }
 
 /// <summary>Reads a reassembled request payload (little-endian).</summary>
-sealed class PayloadReader
+sealed class PayloadReader(byte[] b)
 {
-    readonly byte[] _b;
     public int Pos;
-    public PayloadReader(byte[] b, int pos = 0) { _b = b; Pos = pos; }
-    public int Length => _b.Length;
-    public bool AtEnd => Pos >= _b.Length;
-    void Need(int n) { if (Pos + n > _b.Length) throw new FormatException("truncated TDS request"); }
-    public byte Peek() { Need(1); return _b[Pos]; }
-    public byte Byte() { Need(1); return _b[Pos++]; }
-    public ushort UShort() { Need(2); var v = BinaryPrimitives.ReadUInt16LittleEndian(_b.AsSpan(Pos)); Pos += 2; return v; }
-    public uint UInt() { Need(4); var v = BinaryPrimitives.ReadUInt32LittleEndian(_b.AsSpan(Pos)); Pos += 4; return v; }
-    public ulong ULong() { Need(8); var v = BinaryPrimitives.ReadUInt64LittleEndian(_b.AsSpan(Pos)); Pos += 8; return v; }
-    public byte[] Bytes(int n) { Need(n); var v = _b.AsSpan(Pos, n).ToArray(); Pos += n; return v; }
-    public string Unicode(int chars) { Need(chars * 2); var s = Encoding.Unicode.GetString(_b, Pos, chars * 2); Pos += chars * 2; return s; }
-    public string BVarChar() => Unicode(Byte());
-    public string UsVarChar() => Unicode(UShort());
-
-    /// <summary>Skips ALL_HEADERS (TDS 7.2+) at the start of SQLBatch and RPC payloads.</summary>
-    public void SkipAllHeaders()
+    public bool AtEnd => Pos >= b.Length;
+    ReadOnlySpan<byte> Take(int n)
     {
-        if (_b.Length - Pos < 4) return;
-        var total = BinaryPrimitives.ReadUInt32LittleEndian(_b.AsSpan(Pos));
-        if (total >= 4 && total <= _b.Length - Pos) Pos += (int)total;
+        if (n < 0 || Pos + n > b.Length) throw new FormatException("truncated TDS request");
+        Pos += n;
+        return b.AsSpan(Pos - n, n);
     }
+    public byte Byte() => Take(1)[0];
+    public ushort UShort() => BinaryPrimitives.ReadUInt16LittleEndian(Take(2));
+    public int Int() => BinaryPrimitives.ReadInt32LittleEndian(Take(4));
+    public string Unicode(int chars) => Encoding.Unicode.GetString(Take(chars * 2));
 
-    /// <summary>PLP body: total length, then chunks until a zero-length chunk. Null gives null.</summary>
-    public byte[]? Plp()
-    {
-        var total = ULong();
-        if (total == ulong.MaxValue) return null;
-        var ms = new MemoryStream();
-        while (true)
-        {
-            var chunk = (int)UInt();
-            if (chunk == 0) break;
-            Need(chunk);
-            ms.Write(_b, Pos, chunk);
-            Pos += chunk;
-        }
-        return ms.ToArray();
-    }
+    /// <summary>Skips ALL_HEADERS at the start of SQLBatch and RPC payloads (its DWORD length counts itself).</summary>
+    public void SkipAllHeaders() => Pos = Int();
 
-    /// <summary>Reads TYPE_INFO and the value of one RPC parameter (MS-TDS 2.2.6.6).</summary>
-    public void TypeAndValue(RpcParam p)
+    /// <summary>Reads one RPC parameter: name, status, TYPE_INFO and value (MS-TDS 2.2.6.6).</summary>
+    public RpcParam Param()
     {
-        var t = p.Type = Byte();
-        switch (t)
+        var p = new RpcParam { Name = Unicode(Byte()), IsOutput = (Byte() & 0x01) != 0, Type = Byte() };
+        switch (p.Type)
         {
-            case TdsType.IntN: case TdsType.BitN: case TdsType.FltN: case TdsType.MoneyN: case TdsType.DateTimeN: case TdsType.Guid:
-            {
+            case RpcParam.IntN: // int, or smallint (one caller passes a Convert.ToInt16 value)
                 p.MaxLen = Byte();
-                int len = Byte();
-                p.Value = len == 0 ? null : Fixed(t, Bytes(len));
-                break;
-            }
-            case TdsType.DecimalN: case TdsType.NumericN:
-            {
-                p.MaxLen = Byte(); p.Precision = Byte(); p.Scale = Byte();
-                int len = Byte();
-                p.Value = len == 0 ? null : Decimal(Bytes(len), p.Scale);
-                break;
-            }
-            case TdsType.DateN:
-            {
-                int len = Byte();
-                p.Value = len == 0 ? null : Date(Bytes(3), 0);
-                break;
-            }
-            case TdsType.TimeN: case TdsType.DateTime2N: case TdsType.DateTimeOffsetN:
-            {
-                p.Scale = Byte();
-                int len = Byte();
-                p.Value = len == 0 ? null : Time2(t, p.Scale, Bytes(len));
-                break;
-            }
-            case TdsType.BigVarChar: case TdsType.BigChar: case TdsType.NVarChar: case TdsType.NChar:
-            case TdsType.BigVarBinary: case TdsType.BigBinary:
-            {
+                if (p.MaxLen is not (2 or 4)) break;
+                p.Value = Byte() switch { 0 => null, 2 => (short)UShort(), _ => Int() };
+                return p;
+            case RpcParam.DateTimeN: // days since 1900-01-01, then 1/300 s since midnight
+                p.MaxLen = Byte();
+                if (p.MaxLen != 8) break;
+                p.Value = Byte() == 0 ? null : new DateTime(1900, 1, 1).AddDays(Int()).AddTicks((long)Math.Round((uint)Int() * (10_000_000.0 / 300)));
+                return p;
+            case RpcParam.NVarChar:
                 p.MaxLen = UShort();
-                if (TdsType.IsChar(t)) Bytes(5); // collation
-                byte[]? data;
-                if (p.MaxLen == 0xFFFF) data = Plp();
-                else { int len = UShort(); data = len == 0xFFFF ? null : Bytes(len); }
-                p.Value = data == null ? null : TdsType.IsChar(t) ? Text(t, data) : data;
-                break;
-            }
-            case TdsType.Text: case TdsType.NText: case TdsType.Image:
-            {
-                p.MaxLen = (int)UInt();
-                if (t != TdsType.Image) Bytes(5); // collation
-                var len = UInt();
-                p.Value = len == 0xFFFFFFFF ? null : t == TdsType.Image ? Bytes((int)len) : Text(t, Bytes((int)len));
-                break;
-            }
-            case TdsType.Int1: p.Value = Byte(); break;
-            case TdsType.Bit: p.Value = Byte() != 0; break;
-            case TdsType.Int2: p.Value = (short)UShort(); break;
-            case TdsType.Int4: p.Value = (int)UInt(); break;
-            case TdsType.Int8: p.Value = (long)ULong(); break;
-            case TdsType.DateTime: p.Value = Fixed(TdsType.DateTimeN, Bytes(8)); break;
-            case TdsType.DateTim4: p.Value = Fixed(TdsType.DateTimeN, Bytes(4)); break;
-            case TdsType.Flt8: p.Value = Fixed(TdsType.FltN, Bytes(8)); break;
-            case TdsType.Flt4: p.Value = Fixed(TdsType.FltN, Bytes(4)); break;
-            default:
-                throw new NotSupportedException($"parameter {p.Name}: TDS type 0x{t:X2} is not supported by the SQL Server stand-in");
+                Take(5); // collation
+                if (p.MaxLen == 0xFFFF) { p.Value = Plp(); return p; }
+                var len = UShort();
+                p.Value = len == 0xFFFF ? null : Encoding.Unicode.GetString(Take(len));
+                return p;
         }
+        throw new NotSupportedException($"parameter {p.Name}: TDS type 0x{p.Type:X2} (length {p.MaxLen}) is not supported by the SQL Server stand-in");
     }
 
-    static string Text(byte t, byte[] data) => TdsType.IsUnicode(t) ? Encoding.Unicode.GetString(data) : Encoding.Latin1.GetString(data);
-
-    static object Fixed(byte t, byte[] d)
+    /// <summary>nvarchar(max) value: total length (-1 = NULL), then chunks up to a zero-length chunk.</summary>
+    string? Plp()
     {
-        switch (t)
-        {
-            case TdsType.IntN:
-                return d.Length switch
-                {
-                    1 => (object)d[0],
-                    2 => BinaryPrimitives.ReadInt16LittleEndian(d),
-                    4 => BinaryPrimitives.ReadInt32LittleEndian(d),
-                    8 => BinaryPrimitives.ReadInt64LittleEndian(d),
-                    _ => throw new FormatException("bad INTN length"),
-                };
-            case TdsType.BitN: return d[0] != 0;
-            case TdsType.FltN: return d.Length == 4 ? BinaryPrimitives.ReadSingleLittleEndian(d) : BinaryPrimitives.ReadDoubleLittleEndian(d);
-            case TdsType.MoneyN:
-                if (d.Length == 4) return BinaryPrimitives.ReadInt32LittleEndian(d) / 10000m;
-                long hi = BinaryPrimitives.ReadInt32LittleEndian(d), lo = BinaryPrimitives.ReadUInt32LittleEndian(d.AsSpan(4));
-                return ((hi << 32) | lo) / 10000m;
-            case TdsType.DateTimeN:
-                if (d.Length == 4) // smalldatetime: days, minutes
-                    return new DateTime(1900, 1, 1).AddDays(BinaryPrimitives.ReadUInt16LittleEndian(d)).AddMinutes(BinaryPrimitives.ReadUInt16LittleEndian(d.AsSpan(2)));
-                var days = BinaryPrimitives.ReadInt32LittleEndian(d);
-                var ticks300 = BinaryPrimitives.ReadUInt32LittleEndian(d.AsSpan(4));
-                return new DateTime(1900, 1, 1).AddDays(days).AddTicks((long)Math.Round(ticks300 * (10_000_000.0 / 300)));
-            case TdsType.Guid: return new Guid(d).ToString();
-        }
-        throw new FormatException("bad fixed type");
-    }
-
-    static object Decimal(byte[] d, byte scale)
-    {
-        bool positive = d[0] == 1;
-        var mag = new BigInteger(d.AsSpan(1), isUnsigned: true, isBigEndian: false);
-        if (mag.GetBitLength() <= 96 && scale <= 28)
-        {
-            Span<byte> m = stackalloc byte[12];
-            mag.TryWriteBytes(m, out _, isUnsigned: true);
-            return new decimal(BinaryPrimitives.ReadInt32LittleEndian(m), BinaryPrimitives.ReadInt32LittleEndian(m[4..]),
-                BinaryPrimitives.ReadInt32LittleEndian(m[8..]), !positive, scale);
-        }
-        return (positive ? 1 : -1) * (double)mag / Math.Pow(10, scale);
-    }
-
-    static DateTime Date(byte[] d, int offset) =>
-        DateTime.MinValue.AddDays(d[offset] | d[offset + 1] << 8 | d[offset + 2] << 16);
-
-    static object Time2(byte t, byte scale, byte[] d)
-    {
-        int timeLen = t == TdsType.DateN ? 0 : scale <= 2 ? 3 : scale <= 4 ? 4 : 5;
-        ulong units = 0;
-        for (int i = timeLen - 1; i >= 0; i--) units = units << 8 | d[i];
-        long ticks = (long)units * (long)Math.Pow(10, 7 - scale);
-        if (t == TdsType.TimeN) return new TimeSpan(ticks);
-        var dt = Date(d, timeLen).AddTicks(ticks);
-        if (t == TdsType.DateTimeOffsetN) // stored as UTC plus the offset in minutes
-            dt = dt.AddMinutes(BinaryPrimitives.ReadInt16LittleEndian(d.AsSpan(timeLen + 3)));
-        return dt;
+        if (BinaryPrimitives.ReadInt64LittleEndian(Take(8)) == -1) return null;
+        var bytes = new MemoryStream();
+        for (int n; (n = Int()) != 0;) bytes.Write(Take(n));
+        return Encoding.Unicode.GetString(bytes.ToArray());
     }
 }
+
+/// <summary>The column and output types sent to the client.</summary>
+enum ColKind { Int, BigInt, DateTime, NVarChar, NVarCharMax }
 
 /// <summary>Builds the token stream of one response message (little-endian).</summary>
 sealed class TokenWriter
 {
     public const byte DONE = 0xFD, DONEPROC = 0xFE, DONEINPROC = 0xFF;
-    public const ushort DoneFinal = 0x00, DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10, DoneAttn = 0x20;
+    public const ushort DoneFinal = 0x00, DoneMore = 0x01, DoneError = 0x02, DoneCount = 0x10;
     public const ushort CurCmdSelect = 0xC1;
     // SQL_Latin1_General_CP1_CI_AS: LCID 0x0409, flags 0xD0, sort id 52
-    public static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+    static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+    static readonly DateTime MinDateTime = new(1753, 1, 1), MaxDateTime = new(9999, 12, 31, 23, 59, 59, 997);
 
     readonly MemoryStream _ms = new();
     public byte[] ToArray() => _ms.ToArray();
-    public long Length => _ms.Length;
 
     public void Byte(byte b) => _ms.WriteByte(b);
     public void Bytes(ReadOnlySpan<byte> b) => _ms.Write(b);
     public void UShort(ushort v) { Span<byte> s = stackalloc byte[2]; BinaryPrimitives.WriteUInt16LittleEndian(s, v); _ms.Write(s); }
     public void Int(int v) { Span<byte> s = stackalloc byte[4]; BinaryPrimitives.WriteInt32LittleEndian(s, v); _ms.Write(s); }
-    public void UInt(uint v) { Span<byte> s = stackalloc byte[4]; BinaryPrimitives.WriteUInt32LittleEndian(s, v); _ms.Write(s); }
     public void Long(long v) { Span<byte> s = stackalloc byte[8]; BinaryPrimitives.WriteInt64LittleEndian(s, v); _ms.Write(s); }
-    public void Double(double v) { Span<byte> s = stackalloc byte[8]; BinaryPrimitives.WriteDoubleLittleEndian(s, v); _ms.Write(s); }
     public void BVarChar(string s) { if (s.Length > 255) s = s[..255]; Byte((byte)s.Length); Bytes(Encoding.Unicode.GetBytes(s)); }
     public void UsVarChar(string s) { if (s.Length > 65535) s = s[..65535]; UShort((ushort)s.Length); Bytes(Encoding.Unicode.GetBytes(s)); }
 
@@ -267,78 +130,54 @@ sealed class TokenWriter
 
     public void ReturnStatus(int status) { Byte(0x79); Int(status); }
 
-    // ---- column types sent to the client: INTN 4/8, DATETIMN 8, NVARCHAR(4000), NVARCHAR(MAX), BITN, FLTN 8 ----
+    /// <summary>RETURNVALUE of one OUTPUT parameter.</summary>
+    public void ReturnValue(int ordinal, string name, ColKind k, int chars, object? v)
+    {
+        Byte(0xAC); UShort((ushort)ordinal); BVarChar(name);
+        Byte(0x01);     // output parameter
+        Int(0);         // user type
+        UShort(0x0001); // nullable
+        TypeInfo(k, chars);
+        Value(k, v);
+    }
 
-    public void TypeInfo(ColKind k)
+    /// <summary>TYPE_INFO: INTN 4/8, DATETIMN 8, NVARCHAR(chars) or NVARCHAR(MAX).</summary>
+    public void TypeInfo(ColKind k, int chars = 4000)
     {
         switch (k)
         {
-            case ColKind.Int: Byte(TdsType.IntN); Byte(4); break;
-            case ColKind.BigInt: Byte(TdsType.IntN); Byte(8); break;
-            case ColKind.TinyInt: Byte(TdsType.IntN); Byte(1); break;
-            case ColKind.SmallInt: Byte(TdsType.IntN); Byte(2); break;
-            case ColKind.Bit: Byte(TdsType.BitN); Byte(1); break;
-            case ColKind.Float: Byte(TdsType.FltN); Byte(8); break;
-            case ColKind.DateTime: Byte(TdsType.DateTimeN); Byte(8); break;
-            case ColKind.NVarChar: Byte(TdsType.NVarChar); UShort(8000); Bytes(Collation); break;
-            case ColKind.NVarCharMax: Byte(TdsType.NVarChar); UShort(0xFFFF); Bytes(Collation); break;
-            default: throw new ArgumentOutOfRangeException(nameof(k));
+            case ColKind.Int: Byte(0x26); Byte(4); break;
+            case ColKind.BigInt: Byte(0x26); Byte(8); break;
+            case ColKind.DateTime: Byte(0x6F); Byte(8); break;
+            case ColKind.NVarChar: Byte(0xE7); UShort((ushort)(chars * 2)); Bytes(Collation); break;
+            case ColKind.NVarCharMax: Byte(0xE7); UShort(0xFFFF); Bytes(Collation); break;
         }
     }
 
-    public void NVarCharType(int chars)
-    {
-        Byte(TdsType.NVarChar); UShort((ushort)(chars * 2)); Bytes(Collation);
-    }
-
-    /// <summary>Writes a value already converted for its kind (long, DateTime, string, bool, double or null).</summary>
+    /// <summary>Writes a value: an integer (any CLR integer or numeric text), a DateTime, a string or null.</summary>
     public void Value(ColKind k, object? v)
     {
         switch (k)
         {
-            case ColKind.Int: case ColKind.BigInt: case ColKind.TinyInt: case ColKind.SmallInt:
-                if (v == null) { Byte(0); break; }
-                var l = (long)v;
-                switch (k)
-                {
-                    case ColKind.Int: Byte(4); Int((int)l); break;
-                    case ColKind.BigInt: Byte(8); Long(l); break;
-                    case ColKind.TinyInt: Byte(1); Byte((byte)l); break;
-                    default: Byte(2); UShort((ushort)(short)l); break;
-                }
+            case ColKind.Int when v != null: Byte(4); Int(Convert.ToInt32(v, CultureInfo.InvariantCulture)); break;
+            case ColKind.BigInt when v != null: Byte(8); Long(Convert.ToInt64(v)); break;
+            case ColKind.DateTime when v is DateTime d && d >= MinDateTime && d <= MaxDateTime: // outside datetime's range: NULL
+                var days = (d.Date - new DateTime(1900, 1, 1)).Days;
+                var t300 = (long)Math.Round(d.TimeOfDay.Ticks * 300.0 / 10_000_000);
+                if (t300 == 24L * 3600 * 300) { days++; t300 = 0; } // rounded up to midnight
+                Byte(8); Int(days); Int((int)t300);
                 break;
-            case ColKind.Bit:
-                if (v == null) Byte(0); else { Byte(1); Byte((bool)v ? (byte)1 : (byte)0); }
-                break;
-            case ColKind.Float:
-                if (v == null) Byte(0); else { Byte(8); Double((double)v); }
-                break;
-            case ColKind.DateTime:
-                if (v == null) { Byte(0); break; }
-                var dt = (DateTime)v;
-                var days = (dt.Date - new DateTime(1900, 1, 1)).Days;
-                var t300 = (long)Math.Round(dt.TimeOfDay.Ticks * 300.0 / 10_000_000);
-                if (t300 >= 24L * 3600 * 300) { days++; t300 = 0; }
-                Byte(8); Int(days); UInt((uint)t300);
-                break;
-            case ColKind.NVarChar:
-                if (v == null) { UShort(0xFFFF); break; }
+            case ColKind.NVarChar when v != null:
                 var b = Encoding.Unicode.GetBytes((string)v);
                 UShort((ushort)b.Length); Bytes(b);
                 break;
-            case ColKind.NVarCharMax:
-                if (v == null) { Long(-1); break; }
+            case ColKind.NVarCharMax when v != null: // PLP: total length, one chunk, terminator
                 var m = Encoding.Unicode.GetBytes((string)v);
-                Long(m.Length);
-                for (int off = 0; off < m.Length; off += 8000)
-                {
-                    int n = Math.Min(8000, m.Length - off);
-                    Int(n); Bytes(m.AsSpan(off, n));
-                }
-                Int(0);
+                Long(m.Length); Int(m.Length); Bytes(m); Int(0);
                 break;
+            case ColKind.NVarChar: UShort(0xFFFF); break;
+            case ColKind.NVarCharMax: Long(-1); break;
+            default: Byte(0); break; // NULL int or datetime
         }
     }
 }
-
-enum ColKind { Int, BigInt, TinyInt, SmallInt, Bit, Float, DateTime, NVarChar, NVarCharMax }
