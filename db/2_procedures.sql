@@ -133,7 +133,7 @@ END//
 -- 4: update the item. p_Grade = GradeIDs joined by commas; p_Specification / p_SpecimenID "0"
 --    = none; p_Returnable "1"/"0" ("" keeps the stored value); p_RegistrationDate text
 --    "MM-dd-yyyy" or "MM-dd-yy hh:mm". ResultId 0, OutParaID = ItemID, OutParaTable a reason
---    on success; ResultId 1 (no such item) or 2 (date not readable) otherwise, nothing changed.
+--    on success; ResultId 1 when there is no such item.
 CREATE PROCEDURE sp_tbChallanItem(
   IN p_flag INT, IN p_ItemID INT, IN p_ChallanID VARCHAR(20), IN p_ItemNm VARCHAR(255),
   IN p_ItemDescription VARCHAR(1000), IN p_Qty VARCHAR(20), IN p_Returnable VARCHAR(5),
@@ -164,17 +164,10 @@ BEGIN
   ELSEIF p_flag = 18 THEN
     SELECT Status FROM tbChallanItem WHERE ItemID = p_ItemID;
   ELSEIF p_flag = 4 THEN
-    BEGIN
-      -- An unreadable date leaves v_RegDate NULL instead of failing the call.
-      DECLARE CONTINUE HANDLER FOR SQLEXCEPTION SET v_RegDate = NULL;
-      SET v_RegDate = IF(p_RegistrationDate LIKE '%:%',
-        STR_TO_DATE(REPLACE(TRIM(p_RegistrationDate), '/', '-'), '%m-%d-%y %H:%i'),
-        STR_TO_DATE(REPLACE(TRIM(p_RegistrationDate), '/', '-'), '%m-%d-%Y'));
-    END;
+    SET v_RegDate = IF(p_RegistrationDate LIKE '%:%',
+      STR_TO_DATE(p_RegistrationDate, '%m-%d-%y %H:%i'), STR_TO_DATE(p_RegistrationDate, '%m-%d-%Y'));
     IF NOT EXISTS (SELECT 1 FROM tbChallanItem WHERE ItemID = p_ItemID) THEN
       SET p_ResultId = 1, p_OutParaID = '', p_OutParaTable = 'Sample not found';
-    ELSEIF v_RegDate IS NULL THEN
-      SET p_ResultId = 2, p_OutParaID = '', p_OutParaTable = 'Registration date not readable';
     ELSE
       UPDATE tbChallanItem SET
         ItemNm = p_ItemNm,
