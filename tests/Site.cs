@@ -14,29 +14,28 @@ static class Db
 {
     const string ConnectionString = "Server=127.0.0.1;Port=3307;User ID=root;Database=lims";
 
-    public static object Scalar(string sql, params object[] values)
+    static T Run<T>(string sql, object[] values, Func<MySqlCommand, T> read)
     {
         using var connection = new MySqlConnection(ConnectionString);
         connection.Open();
         using var command = new MySqlCommand(sql, connection);
         for (int i = 0; i < values.Length; i++) command.Parameters.AddWithValue("@p" + i, values[i]);
-        object result = command.ExecuteScalar();
-        return command.LastInsertedId != 0 ? (int)command.LastInsertedId : result;
+        return read(command);
     }
 
-    public static int Insert(string sql, params object[] values) => Convert.ToInt32(Scalar(sql, values));
+    public static object Scalar(string sql, params object[] values) => Run(sql, values, command => command.ExecuteScalar());
 
-    public static List<string> Column(string sql, params object[] values)
+    /// <summary>Runs an insert and gives the new row's ID.</summary>
+    public static int Insert(string sql, params object[] values) =>
+        Run(sql, values, command => { command.ExecuteNonQuery(); return (int)command.LastInsertedId; });
+
+    public static List<string> Column(string sql, params object[] values) => Run(sql, values, command =>
     {
-        using var connection = new MySqlConnection(ConnectionString);
-        connection.Open();
-        using var command = new MySqlCommand(sql, connection);
-        for (int i = 0; i < values.Length; i++) command.Parameters.AddWithValue("@p" + i, values[i]);
         using var reader = command.ExecuteReader();
         var list = new List<string>();
         while (reader.Read()) list.Add(Convert.ToString(reader[0]));
         return list;
-    }
+    });
 }
 
 /// <summary>A browser session: GET a page, post its form back as the browser does.</summary>
