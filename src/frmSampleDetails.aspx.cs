@@ -334,10 +334,10 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                 typenode.SelectAction = TreeNodeSelectAction.SelectExpand;
                                 typenode.Expand();
 
-                                // The quantity box is filled only from the first test type of the
-                                // category. Later types keep that value even if their stored
-                                // quantity differs.
-                                if (txtcatqty.Text == "")
+                                // The quantity box is filled from the first test type of the
+                                // category that has a stored quantity. Later types keep that value
+                                // even if their stored quantity differs.
+                                if (txtcatqty.Text == "" || txtcatqty.Text == "0")
                                 {
                                     txtcatqty.Text = getQuantity(Convert.ToInt32(ItemID), Convert.ToInt32(typenode.Value)).ToString();
                                 }

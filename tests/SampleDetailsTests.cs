@@ -127,6 +127,16 @@ public class SampleDetailsTests
     }
 
     [Fact]
+    public void QuantityComesFromTheStoredTypeWhenItIsNotTheCategorysFirst()
+    {
+        int item = Data.Item("Received", null, 2, Data.B2);
+        var page = Open(item);
+        Assert.Equal("2", page.Value("txtMechanicalTest_1"));
+        Save(page);
+        Assert.Equal("HB:1 HB:2", Data.Rows(item));
+    }
+
+    [Fact]
     public void UncheckedParameterLosesItsRows()
     {
         int item = Data.Item("Received", null, 2, Data.A1, Data.A2);
