@@ -74,6 +74,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
             addTestCatCheckBox();
             Session["OldParaList"] = null;
             Session["OldParaList2"] = null;
+            Session["SpecimenPara"] = null;
             ViewState["SpecID"] = "";
             ViewState["SampleStatus"] = "";
             ViewState["EditItemButtonClick"] = "false";
@@ -528,6 +529,8 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
         dbobj.dbManager.AddParameters(7, "@OutParaID", "inoutparam", ParameterDirection.Output, 150);
         dbobj.dbManager.AddParameters(8, "@OutParaTable", "inoutparam", ParameterDirection.Output, 150);
         ds1 = dbobj.dbManager.ExecuteDataSet(CommandType.StoredProcedure, "sp_tbGradeMaster");
+        dbobj.dbManager.Close();
+        dbobj.dbManager.Dispose();
         int isgradeavaiable = ds1.Tables[0].Rows.Count;
         if (isgradeavaiable > 0)
         {
@@ -712,7 +715,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                             if (dsSpecimens.Tables[0].Rows.Count > 0)
                             {
                                 // Session["SpecimenPara"] is set only when the result has rows. An
-                                // empty result leaves any earlier value in place.
+                                // empty result leaves it as Page_Load cleared it.
                                 Session["SpecimenPara"] = dsSpecimens;
                             }
                         }
@@ -743,7 +746,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
 
                                         if (!alparameter.Contains(dsdetail.Tables[0].Rows[i]["TestCatID"]))
                                         {
-                                            alparameter.Add(dsdetail.Tables[1].Rows[0]["TestCatID"]);
+                                            alparameter.Add(dsdetail.Tables[0].Rows[i]["TestCatID"]);
                                         }
                                        
                                         catnode.Checked = true;
@@ -848,12 +851,12 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                                                                 foreach (TreeNode paranodes in removenodepara)
                                                                                 {
                                                                                     int paraid = Convert.ToInt16(paranodes.Value);
-                                                                                    if (dsdetail.Tables[1].Rows.Count > 0)
+                                                                                    if (dsdetail.Tables[1].Rows.Count > k)
                                                                                     {
                                                                                         if (Convert.ToInt32(dsdetail.Tables[1].Rows[k]["ParaID"]) == paraid)
                                                                                         {
                                                                                             paranodes.Checked = true;
-                                                                                            dsdetail.Tables[1].Rows[i].Delete();
+                                                                                            dsdetail.Tables[1].Rows[k].Delete();
                                                                                             dsdetail.Tables[1].AcceptChanges();
                                                                                             x++;
                                                                                         }
@@ -875,7 +878,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                                                                 j++;
                                                                                 break;
                                                                             }
-                                                                            else
+                                                                            else if (k == dsdetail.Tables[1].Rows.Count - 1)
                                                                             {
                                                                                 catnode.ChildNodes.Remove(removenodes);
 
@@ -1012,8 +1015,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                 for (int ic = 0; ic < alparameter.Count; ic++)
                 {
                     // Only categories found in the stored item stay visible. Each match removes
-                    // the first entry of alparameter and stops, so categories must arrive in the
-                    // same order as the stored rows.
+                    // its entry of alparameter and stops; a tree that matches no entry is hidden.
                     if (alparameter[ic].ToString() == testcatid.ToString())
                     {
                         trv.Enabled = true;
@@ -1027,10 +1029,10 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                             // Trees of assigned samples stay visible but cannot be changed.
                             trv.Enabled = false;
                         }
-                        alparameter.RemoveAt(0);
+                        alparameter.RemoveAt(ic);
                         break;
                     }
-                    else
+                    else if (ic == alparameter.Count - 1)
                     {
 
                         trv.Visible = false;
@@ -1693,11 +1695,8 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                     dt2 = dt2.Replace(".", "/");
                 }
                 objfunction.Insert_AuditData(Convert.ToInt32(Session["UserId"]), dt2, Convert.ToInt32(clsFunction.eActionCategory.EditSample), sampleqd, Reason, Convert.ToInt32(clsFunction.eActionComment.SampleUpdated), status);
-                if (sampleqd != 0)
-                {
-                    dbobj.dbManager.Close();
-                    dbobj.dbManager.Dispose();
-                }
+                dbobj.dbManager.Close();
+                dbobj.dbManager.Dispose();
 
             // Test and detail rows are only written after the item update succeeds. A failed
             // update leaves the tests as they were.
@@ -1712,6 +1711,8 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
         }
             else
             {
+                dbobj.dbManager.Close();
+                dbobj.dbManager.Dispose();
                 clsFunction objfunction = new clsFunction();
                 systemdate = DateTime.Now;
                 dt2 = systemdate.ToString("dd-MM-yyyy hh:mm:ss");
@@ -1761,11 +1762,9 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
             if (Convert.ToString(dbobj.dbManager.Parameters[9].Value.ToString().Trim()) == "1" && Convert.ToString(dbobj.dbManager.Parameters[10].Value.ToString().Trim()) != "")
             {
                 TestID = Convert.ToInt32(dbobj.dbManager.Parameters[10].Value.ToString().Trim());
-
-                dbobj.dbManager.Close();
-                dbobj.dbManager.Dispose();
-
             }
+            dbobj.dbManager.Close();
+            dbobj.dbManager.Dispose();
             if (dtRemovePara.Rows.Count > 0)
             {
                 int Quantity1 = 0;
@@ -1944,6 +1943,8 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                 dbobj.dbManager.AddParameters(9, "@OutParaID", 0, ParameterDirection.Output, 2);
                                 dbobj.dbManager.AddParameters(10, "@OutParaTable", "inoutparam", ParameterDirection.Output, 150);
                                 dbobj.dbManager.ExecuteNonQuery(CommandType.StoredProcedure, "sp_tbSampleTestDetails");
+                                dbobj.dbManager.Close();
+                                dbobj.dbManager.Dispose();
                             }
                         }
                     }
@@ -2472,7 +2473,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                                 TreeNode typenode = catnode.ChildNodes[t];
                                                 int typeid = Convert.ToInt16(typenode.Value);
 
-                                                if (typenode.ChildNodes.Count > 0)
+                                                if (typenode.ChildNodes.Count > 0 && dteditpara.Rows.Count > 0)
                                                 {
                                                     int p = 0;
                                                     for (int s = 0; s < dteditpara.Rows.Count; s++)
@@ -2490,7 +2491,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                                             {
                                                                 int paraid = Convert.ToInt32(paranode.Value);
 
-                                                                if (Convert.ToInt32(dteditpara.Rows[s]["ParaID"]) == paraid)
+                                                                if (s < dteditpara.Rows.Count && Convert.ToInt32(dteditpara.Rows[s]["ParaID"]) == paraid)
                                                                 {
 
                                                                     paranode.Checked = true;
@@ -2519,7 +2520,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                                             break;
 
                                                         }
-                                                        else
+                                                        else if (s == dteditpara.Rows.Count - 1)
                                                         {
                                                             catnode.ChildNodes.Remove(typenode);
                                                         }
@@ -2927,7 +2928,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                                             {
                                                                 
                                                                 TreeNode paranodes = removenodes.ChildNodes[c];
-                                                                if (ds.Tables[1].Rows.Count != 0)
+                                                                if (ds.Tables[1].Rows.Count > rs)
                                                                 {
                                                                     if (Convert.ToInt32(ds.Tables[1].Rows[rs]["ParaID"]) == Convert.ToInt32(paranodes.Value))
                                                                     {
@@ -2958,7 +2959,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                                             break;
 
                                                         }
-                                                        else
+                                                        else if (rs == ds.Tables[1].Rows.Count - 1)
                                                         {
                                                             catnode.ChildNodes.Remove(removenodes);
                                                         }

@@ -3,12 +3,12 @@ using System.Linq;
 
 /// <summary>
 /// Rows the tests share, inserted once a run into tables emptied first (all but the categories):
-/// one to three test types per category, a specification with two grades and another with one, two
+/// one to three test types per category (Impact in none of the grades), a specification with two grades and another with one, two
 /// specimens with their input types, and a dependant parameter.
 /// </summary>
 static class Data
 {
-    public static int TypeA, TypeB, TypeC, A1, A2, A3, B1, B2, C1, C2;
+    public static int TypeA, TypeB, TypeC, A1, A2, A3, B1, B2, C1, C2, D1;
     public static int Spec1, Spec2, SpecimenR, SpecimenP;
     public const string Spec1Name = "IS 2062", Spec2Name = "EN 8";
 
@@ -21,7 +21,7 @@ static class Data
         A1 = Para(TypeA, "Yield"); A2 = Para(TypeA, "UTS"); A3 = Para(TypeA, "Elongation");
         B1 = Para(TypeB, "HRC"); B2 = Para(TypeB, "HB");
         C1 = Para(TypeC, "Carbon"); C2 = Para(TypeC, "Sulphur");
-        Para(Type(1, "Impact"), "Charpy");
+        D1 = Para(Type(1, "Impact"), "Charpy");
         for (int category = 3; category <= 5; category++) Para(Type(category, "Type" + category), "Para" + category);
         Spec1 = Db.Insert("insert into tbSpecification(SpecNm) values (@p0)", Spec1Name);
         Spec2 = Db.Insert("insert into tbSpecification(SpecNm) values (@p0)", Spec2Name);

@@ -42,6 +42,23 @@ public class SampleDetailsTests
     }
 
     [Fact]
+    public void OpenKeepsTheCategoriesAfterAStoredTypeTheGradeDoesNotList()
+    {
+        var page = Open(Data.Item("Received", null, 1, Data.A1, Data.D1, Data.C1));
+        Assert.Equal(new[] { "Mechanical Test", "Tensile", "Yield" }, page.Tree("trv1").Keys);
+        var tree = page.Tree("trv2");
+        Assert.Equal(new[] { "Chemical Test", "Spectro", "Carbon" }, tree.Keys);
+        Assert.DoesNotContain(false, tree.Values);
+    }
+
+    /// <summary>A sample whose stored rows hold, between Tensile's and Hardness's, one of a Tensile parameter since deleted.</summary>
+    static int ItemWithDeletedParameter(string status)
+    {
+        int old = Db.Insert("insert into tbTestParaMaster(ParaNm, TestTypeID, Deleted) values ('Old', @p0, 1)", Data.TypeA);
+        return Data.Item(status, null, 1, Data.A1, old, Data.B1);
+    }
+
+    [Fact]
     public void ChangeSpecificationBindsItsGrades()
     {
         var page = Open(Data.Item("Received", null, 1, Data.A1));
@@ -116,6 +133,32 @@ public class SampleDetailsTests
         Assert.Contains("alert('You Can Not Change Grade')", page.Html);
         Assert.Equal("G1", page.Value("ddleditGrade"));
         Assert.True(page.Tree("trv1")[Data.Name(Data.B1)]);
+    }
+
+    [Fact]
+    public void RefusedGradeChangeKeepsTheTypeAfterADeletedParametersRow()
+    {
+        var page = Open(ItemWithDeletedParameter("Tested"));
+        page.Post("ddleditGrade", ("ddleditGrade", "G2"));
+        Assert.Contains("alert('You Can Not Change Grade')", page.Html);
+        Assert.True(page.Tree("trv1")[Data.Name(Data.B1)]);
+    }
+
+    [Fact]
+    public void SaveKeepsTheTypeAfterADeletedParametersRow()
+    {
+        int item = ItemWithDeletedParameter("Received");
+        Assert.Contains("Sample Updated Successfully", Save(Open(item)).Html);
+        Assert.Equal("Yield:1 HRC:1 HB:1 Old:1", Data.Rows(item));
+    }
+
+    [Fact]
+    public void SaveUsesNoSpecimenSetOfASampleOpenedBefore()
+    {
+        var browser = Open(Data.Item("Received", Data.SpecimenR, 1, Data.A1));
+        int item = Data.Item("Received", null, 1, Data.A1);
+        Save(browser.Get("frmSampleDetails.aspx?ItemID=" + item));
+        Assert.Equal("Yield:1", Data.Rows(item));
     }
 
     [Fact]
