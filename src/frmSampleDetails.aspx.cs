@@ -1660,6 +1660,8 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
         dbobj.dbManager.AddParameters(13, "@OutParaID", "inoutparam", ParameterDirection.Output, 150);
         dbobj.dbManager.AddParameters(14, "@OutParaTable", "inoutparam", ParameterDirection.Output, 150);
         dbobj.dbManager.ExecuteNonQuery(CommandType.StoredProcedure, "sp_tbChallanItem");
+        dbobj.dbManager.Close();
+        dbobj.dbManager.Dispose();
 
         int sampleqd = 0;
         string Reason = "";
@@ -1695,8 +1697,6 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                     dt2 = dt2.Replace(".", "/");
                 }
                 objfunction.Insert_AuditData(Convert.ToInt32(Session["UserId"]), dt2, Convert.ToInt32(clsFunction.eActionCategory.EditSample), sampleqd, Reason, Convert.ToInt32(clsFunction.eActionComment.SampleUpdated), status);
-                dbobj.dbManager.Close();
-                dbobj.dbManager.Dispose();
 
             // Test and detail rows are only written after the item update succeeds. A failed
             // update leaves the tests as they were.
@@ -1711,8 +1711,6 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
         }
             else
             {
-                dbobj.dbManager.Close();
-                dbobj.dbManager.Dispose();
                 clsFunction objfunction = new clsFunction();
                 systemdate = DateTime.Now;
                 dt2 = systemdate.ToString("dd-MM-yyyy hh:mm:ss");
