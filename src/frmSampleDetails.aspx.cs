@@ -1441,7 +1441,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
         string msg = string.Empty;
         string target = string.Empty;
         string strreturnable = "";
-        string editgardeid = "";
+        string editgradeid = "";
         string status = "";
         // When neither radio button is checked, an empty string is sent as @Returnable.
         if (rdbtneditYes.Checked)
@@ -1576,13 +1576,13 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                     gradeid = Convert.ToInt32(dbobj.dbManager.ExecuteScalar(CommandType.StoredProcedure, "sp_tbGradeMaster"));
                     // Grade IDs are joined with commas in altesttype order. For example, two types
                     // resolving to grades 12 and 15 send "12,15" as @Grade.
-                    if(editgardeid=="")
+                    if(editgradeid=="")
                     {
-                        editgardeid = gradeid.ToString();
+                        editgradeid = gradeid.ToString();
                     }
                     else
                     {
-                        editgardeid = editgardeid + "," + gradeid.ToString();
+                        editgradeid = editgradeid + "," + gradeid.ToString();
                     }
                     dbobj.dbManager.Close();
                     dbobj.dbManager.Dispose();
@@ -1638,9 +1638,9 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
         {
             dbobj.dbManager.AddParameters(7, "@Specification", "0", ParameterDirection.Input);
         }
-        if (editgardeid != "")
+        if (editgradeid != "")
         {
-            dbobj.dbManager.AddParameters(8, "@Grade", editgardeid, ParameterDirection.Input);
+            dbobj.dbManager.AddParameters(8, "@Grade", editgradeid, ParameterDirection.Input);
         }
         else
         {
@@ -1663,7 +1663,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
         dbobj.dbManager.Close();
         dbobj.dbManager.Dispose();
 
-        int sampleqd = 0;
+        int sampleid = 0;
         string Reason = "";
         // ResultId "0" is the success case. In that case @OutParaID carries the sample ID and
         // @OutParaTable carries the reason, and both are passed to the audit record.
@@ -1672,7 +1672,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
 
                  if (Convert.ToString(dbobj.dbManager.Parameters[13].Value.ToString().Trim()) != "")
                 {
-                    sampleqd = Convert.ToInt32(Convert.ToString(dbobj.dbManager.Parameters[13].Value.ToString().Trim()));
+                    sampleid = Convert.ToInt32(Convert.ToString(dbobj.dbManager.Parameters[13].Value.ToString().Trim()));
                 }
                 if (Convert.ToString(dbobj.dbManager.Parameters[14].Value.ToString().Trim()) != "")
                 {
@@ -1696,7 +1696,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                 {
                     dt2 = dt2.Replace(".", "/");
                 }
-                objfunction.Insert_AuditData(Convert.ToInt32(Session["UserId"]), dt2, Convert.ToInt32(clsFunction.eActionCategory.EditSample), sampleqd, Reason, Convert.ToInt32(clsFunction.eActionComment.SampleUpdated), status);
+                objfunction.Insert_AuditData(Convert.ToInt32(Session["UserId"]), dt2, Convert.ToInt32(clsFunction.eActionCategory.EditSample), sampleid, Reason, Convert.ToInt32(clsFunction.eActionComment.SampleUpdated), status);
 
             // Test and detail rows are only written after the item update succeeds. A failed
             // update leaves the tests as they were.
@@ -1717,7 +1717,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
 
                 // The failure audit records the status as "Received", whatever the status read
                 // above.
-                objfunction.Insert_AuditData(Convert.ToInt32(Session["UserId"]), dt2, Convert.ToInt32(clsFunction.eActionCategory.EditSample), sampleqd, Reason, Convert.ToInt32(clsFunction.eActionComment.NotAdded), "Received");
+                objfunction.Insert_AuditData(Convert.ToInt32(Session["UserId"]), dt2, Convert.ToInt32(clsFunction.eActionCategory.EditSample), sampleid, Reason, Convert.ToInt32(clsFunction.eActionComment.NotAdded), "Received");
 
                    
                     msg = " Sample Not Updated Successfully. ";
@@ -1818,8 +1818,8 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
 
                     if (txtmicro != null && Qty == 0)
                     {
-                        string micromvalue = txtmicro.ID;
-                        string[] ser = micromvalue.Split('_');
+                        string microvalue = txtmicro.ID;
+                        string[] ser = microvalue.Split('_');
                         if (Convert.ToInt16(ser[1].ToString()) == Convert.ToInt32(dtRemovePara.Rows[a]["TestCatID"]))
                         {
                             Qty = Convert.ToInt16(ser[1].ToString());
@@ -1832,8 +1832,8 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
 
                     if (txtmetal != null && Qty == 0)
                     {
-                        string matalvalue = txtmetal.ID;
-                        string[] ser = matalvalue.Split('_');
+                        string metalvalue = txtmetal.ID;
+                        string[] ser = metalvalue.Split('_');
                         if (Convert.ToInt16(ser[1].ToString()) == Convert.ToInt32(dtRemovePara.Rows[a]["TestCatID"]))
                         {
                             Qty = Convert.ToInt16(ser[1].ToString());
@@ -1994,8 +1994,8 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
 
                     if (txtmicro != null && Qty == 0)
                     {
-                        string micromvalue = txtmicro.ID;
-                        string[] ser = micromvalue.Split('_');
+                        string microvalue = txtmicro.ID;
+                        string[] ser = microvalue.Split('_');
                         if (Convert.ToInt16(ser[1].ToString()) == Convert.ToInt32(dt.Rows[v]["TestCatID"]))
                         {
                             Qty = Convert.ToInt16(ser[1].ToString());
@@ -2008,8 +2008,8 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
 
                     if (txtmetal != null && Qty == 0)
                     {
-                        string matalvalue = txtmetal.ID;
-                        string[] ser = matalvalue.Split('_');
+                        string metalvalue = txtmetal.ID;
+                        string[] ser = metalvalue.Split('_');
                         if (Convert.ToInt16(ser[1].ToString()) == Convert.ToInt32(dt.Rows[v]["TestCatID"]))
                         {
                             Qty = Convert.ToInt16(ser[1].ToString());
@@ -2443,19 +2443,19 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                 alparatv.AddRange(arrTreeView.ToArray());
                 if (alparatv.Count > 0)
                 {
-                    for (int ascd = 0; ascd < alparatv.Count; ascd++)
+                    for (int ip = 0; ip < alparatv.Count; ip++)
                     {
 
-                        TreeView trv = (TreeView)alparatv[ascd];
+                        TreeView trv = (TreeView)alparatv[ip];
                         TreeNode catnode = trv.Nodes[0];
                         int testcatid = Convert.ToInt32(catnode.Value);
                         if (dteditpara.Rows.Count > 0)
                         {
-                            for (int asd = 0; asd < dteditpara.Rows.Count; asd++)
+                            for (int i = 0; i < dteditpara.Rows.Count; i++)
                             {
-                                if (Convert.ToString(dteditpara.Rows[asd]["TestCatID"]) != "")
+                                if (Convert.ToString(dteditpara.Rows[i]["TestCatID"]) != "")
                                 {
-                                    if (testcatid == Convert.ToInt32(dteditpara.Rows[asd]["TestCatID"]))
+                                    if (testcatid == Convert.ToInt32(dteditpara.Rows[i]["TestCatID"]))
                                     {
 
                                         trv.Visible = true;
@@ -2597,10 +2597,10 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                 altreev.AddRange(arrTreeView.ToArray());
                 if (altreev.Count > 0)
                 {
-                    for (int szas = 0; szas < altreev.Count; szas++)
+                    for (int ip = 0; ip < altreev.Count; ip++)
                     {
 
-                        TreeView trv = (TreeView)altreev[szas];
+                        TreeView trv = (TreeView)altreev[ip];
                         TreeNode catnode = trv.Nodes[0];
                         int testcatid = Convert.ToInt32(catnode.Value);
 
