@@ -146,11 +146,11 @@ sealed class TokenWriter
     {
         switch (k)
         {
-            case ColKind.Int: Byte(0x26); Byte(4); break;
-            case ColKind.BigInt: Byte(0x26); Byte(8); break;
-            case ColKind.DateTime: Byte(0x6F); Byte(8); break;
-            case ColKind.NVarChar: Byte(0xE7); UShort((ushort)(chars * 2)); Bytes(Collation); break;
-            case ColKind.NVarCharMax: Byte(0xE7); UShort(0xFFFF); Bytes(Collation); break;
+            case ColKind.Int: Byte(RpcParam.IntN); Byte(4); break;
+            case ColKind.BigInt: Byte(RpcParam.IntN); Byte(8); break;
+            case ColKind.DateTime: Byte(RpcParam.DateTimeN); Byte(8); break;
+            case ColKind.NVarChar: Byte(RpcParam.NVarChar); UShort((ushort)(chars * 2)); Bytes(Collation); break;
+            case ColKind.NVarCharMax: Byte(RpcParam.NVarChar); UShort(0xFFFF); Bytes(Collation); break;
         }
     }
 
