@@ -102,7 +102,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
         dbobj.dbManager.AddParameters(0, "@flag", 3, ParameterDirection.Input);
         dbobj.dbManager.AddParameters(1, "@TestID", 0, ParameterDirection.Input);
         dbobj.dbManager.AddParameters(2, "@TestedDate", DateTime.Now, ParameterDirection.Input);
-        dbobj.dbManager.AddParameters(3, "@ItemID", Convert.ToInt32(ItemID), ParameterDirection.Input);
+        dbobj.dbManager.AddParameters(3, "@ItemID", ItemID, ParameterDirection.Input);
         dbobj.dbManager.AddParameters(4, "@Result", "", ParameterDirection.Input);
         dbobj.dbManager.AddParameters(5, "@Remark", "", ParameterDirection.Input);
         dbobj.dbManager.AddParameters(6, "@Assignedto", 0, ParameterDirection.Input);
@@ -114,7 +114,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
         dbobj.dbManager.ExecuteNonQuery(CommandType.StoredProcedure, "sp_tbSampleTest");
         // The TestID is used only when ResultId is "1" and OutParaID is not empty. Otherwise
         // TestID stays 0 and the quantity lookup is skipped.
-        if (Convert.ToString(dbobj.dbManager.Parameters[9].Value.ToString().Trim()) == "1" && Convert.ToString(dbobj.dbManager.Parameters[10].Value.ToString().Trim()) != "")
+        if (dbobj.dbManager.Parameters[9].Value.ToString().Trim() == "1" && dbobj.dbManager.Parameters[10].Value.ToString().Trim() != "")
         {
             TestID = Convert.ToInt32(dbobj.dbManager.Parameters[10].Value.ToString().Trim());
         }
@@ -340,7 +340,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                 // even if their stored quantity differs.
                                 if (txtcatqty.Text == "" || txtcatqty.Text == "0")
                                 {
-                                    txtcatqty.Text = getQuantity(Convert.ToInt32(ItemID), Convert.ToInt32(typenode.Value)).ToString();
+                                    txtcatqty.Text = getQuantity(ItemID, Convert.ToInt32(typenode.Value)).ToString();
                                 }
 
                                 //for parameters
@@ -522,7 +522,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
         dbobj.dbManager.AddParameters(1, "@GradeID", "0", ParameterDirection.Input);
         dbobj.dbManager.AddParameters(2, "@SpecID", Convert.ToInt32(hdnoldspecid.Value), ParameterDirection.Input);
         dbobj.dbManager.AddParameters(3, "@TestTypeID", testtypeid, ParameterDirection.Input);
-        dbobj.dbManager.AddParameters(4, "@GradeCode", Convert.ToString(ddleditGrade.SelectedValue), ParameterDirection.Input);
+        dbobj.dbManager.AddParameters(4, "@GradeCode", ddleditGrade.SelectedValue, ParameterDirection.Input);
 
         dbobj.dbManager.AddParameters(5, "@GradeDescription", "", ParameterDirection.Input);
         dbobj.dbManager.AddParameters(6, "@ResultId", "inoutparam", ParameterDirection.Output, 150);
@@ -565,7 +565,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
         dbobj.dbManager.AddParameters(2, "@ChallanID", 0, ParameterDirection.Input);
         dbobj.dbManager.AddParameters(3, "@ItemNm", "", ParameterDirection.Input);
         dbobj.dbManager.AddParameters(4, "@ItemDescription", "", ParameterDirection.Input);
-        dbobj.dbManager.AddParameters(5, "@Qty", Convert.ToString("0"), ParameterDirection.Input);
+        dbobj.dbManager.AddParameters(5, "@Qty", "0", ParameterDirection.Input);
         dbobj.dbManager.AddParameters(6, "@Returnable", "0", ParameterDirection.Input);
         dbobj.dbManager.AddParameters(7, "@Specification", "", ParameterDirection.Input);
         dbobj.dbManager.AddParameters(8, "@Grade", "", ParameterDirection.Input);
@@ -723,7 +723,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                 }
             }
         }
-        if (Convert.ToInt32(dsdetail.Tables.Count) >= 2)
+        if (dsdetail.Tables.Count >= 2)
         {
             if (dsdetail.Tables[0].Rows.Count > 0)
             {
@@ -783,7 +783,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                                                     dbobj.dbManager.CreateParameters(7);
                                                                     dbobj.dbManager.AddParameters(0, "@flag", 2, ParameterDirection.Input);
                                                                     dbobj.dbManager.AddParameters(1, "@TestID", TestID, ParameterDirection.Input);
-                                                                    dbobj.dbManager.AddParameters(2, "@TestTypeID", Convert.ToInt32(typeid), ParameterDirection.Input);
+                                                                    dbobj.dbManager.AddParameters(2, "@TestTypeID", typeid, ParameterDirection.Input);
                                                                     dbobj.dbManager.AddParameters(3, "@Quantity", "0", ParameterDirection.Input);
                                                                     dbobj.dbManager.AddParameters(4, "@ResultId", 0, ParameterDirection.Output);
                                                                     dbobj.dbManager.AddParameters(5, "@OutParaID", "inoutparam", ParameterDirection.Output, 150);
@@ -1120,7 +1120,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                         dbobj.dbManager.AddParameters(0, "@flag", 11, ParameterDirection.Input);
                         // This call passes ItemID as @SpecimenId, where GetItemDetails passes "0".
                         // The flag value chooses how the stored procedure reads it.
-                        dbobj.dbManager.AddParameters(1, "@SpecimenId", Convert.ToInt32(ItemID), ParameterDirection.Input);
+                        dbobj.dbManager.AddParameters(1, "@SpecimenId", ItemID, ParameterDirection.Input);
                         dbobj.dbManager.AddParameters(2, "@SpecimenNm", "temp", ParameterDirection.Input);
                         dbobj.dbManager.AddParameters(3, "@SpecimenDesc", "", ParameterDirection.Input);
                         dbobj.dbManager.AddParameters(4, "@TestType", 2, ParameterDirection.Input);
@@ -1531,7 +1531,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
             dbobj.dbManager.CreateParameters(7);
             dbobj.dbManager.AddParameters(0, "@flag", 8, ParameterDirection.Input);
             dbobj.dbManager.AddParameters(1, "@SpecID", 0, ParameterDirection.Input);
-            dbobj.dbManager.AddParameters(2, "@SpecNm", Convert.ToString(txteditSpecification.Text.Trim()), ParameterDirection.Input);
+            dbobj.dbManager.AddParameters(2, "@SpecNm", txteditSpecification.Text.Trim(), ParameterDirection.Input);
             dbobj.dbManager.AddParameters(3, "@SpecDescription", "", ParameterDirection.Input);
             dbobj.dbManager.AddParameters(4, "@ResultId", 0, ParameterDirection.Output);
             dbobj.dbManager.AddParameters(5, "@OutParaID", "inoutparam", ParameterDirection.Output, 150);
@@ -1568,7 +1568,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                     dbobj.dbManager.AddParameters(1, "@GradeID", "0", ParameterDirection.Input);
                         dbobj.dbManager.AddParameters(2, "@SpecID", Convert.ToInt32(specid), ParameterDirection.Input);
                     dbobj.dbManager.AddParameters(3, "@TestTypeID", Convert.ToInt32(altesttype[ij].ToString()), ParameterDirection.Input);
-                    dbobj.dbManager.AddParameters(4, "@GradeCode", Convert.ToString(ddleditGrade.SelectedValue), ParameterDirection.Input);
+                    dbobj.dbManager.AddParameters(4, "@GradeCode", ddleditGrade.SelectedValue, ParameterDirection.Input);
                     dbobj.dbManager.AddParameters(5, "@GradeDescription", "", ParameterDirection.Input);
                     dbobj.dbManager.AddParameters(6, "@ResultId", "inoutparam", ParameterDirection.Output, 150);
                     dbobj.dbManager.AddParameters(7, "@OutParaID", "inoutparam", ParameterDirection.Output, 150);
@@ -1595,11 +1595,11 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
         dbobj.dbManager.Open();
         dbobj.dbManager.CreateParameters(15);
         dbobj.dbManager.AddParameters(0, "@flag", 18, ParameterDirection.Input);
-        dbobj.dbManager.AddParameters(1, "@ItemID", Convert.ToInt32(ItemID), ParameterDirection.Input);
+        dbobj.dbManager.AddParameters(1, "@ItemID", ItemID, ParameterDirection.Input);
         dbobj.dbManager.AddParameters(2, "@ChallanID", 0, ParameterDirection.Input);
         dbobj.dbManager.AddParameters(3, "@ItemNm", "", ParameterDirection.Input);
         dbobj.dbManager.AddParameters(4, "@ItemDescription", "", ParameterDirection.Input);
-        dbobj.dbManager.AddParameters(5, "@Qty", Convert.ToString("0"), ParameterDirection.Input);
+        dbobj.dbManager.AddParameters(5, "@Qty", "0", ParameterDirection.Input);
         dbobj.dbManager.AddParameters(6, "@Returnable", "0", ParameterDirection.Input);
         dbobj.dbManager.AddParameters(7, "@Specification", "", ParameterDirection.Input);
         dbobj.dbManager.AddParameters(8, "@Grade", "", ParameterDirection.Input);
@@ -1625,10 +1625,10 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
         dbobj.dbManager.Open();
         dbobj.dbManager.CreateParameters(15);
         dbobj.dbManager.AddParameters(0, "@flag", 4, ParameterDirection.Input);
-        dbobj.dbManager.AddParameters(1, "@ItemID", Convert.ToInt32(ItemID), ParameterDirection.Input);
+        dbobj.dbManager.AddParameters(1, "@ItemID", ItemID, ParameterDirection.Input);
         dbobj.dbManager.AddParameters(2, "@ChallanID", "", ParameterDirection.Input);
-        dbobj.dbManager.AddParameters(3, "@ItemNm", Convert.ToString(txtEditItemNm.Text), ParameterDirection.Input);
-        dbobj.dbManager.AddParameters(4, "@ItemDescription", Convert.ToString(txtEditItemDesc.Text), ParameterDirection.Input);
+        dbobj.dbManager.AddParameters(3, "@ItemNm", txtEditItemNm.Text, ParameterDirection.Input);
+        dbobj.dbManager.AddParameters(4, "@ItemDescription", txtEditItemDesc.Text, ParameterDirection.Input);
         dbobj.dbManager.AddParameters(5, "@Qty", 0, ParameterDirection.Input);
         dbobj.dbManager.AddParameters(6, "@Returnable", Convert.ToString(strreturnable), ParameterDirection.Input);
         if (specid!= 0 )
@@ -1667,14 +1667,14 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
         string Reason = "";
         // ResultId "0" is the success case. In that case @OutParaID carries the sample ID and
         // @OutParaTable carries the reason, and both are passed to the audit record.
-        if (Convert.ToString(dbobj.dbManager.Parameters[12].Value.ToString().Trim()) == "0")
+        if (dbobj.dbManager.Parameters[12].Value.ToString().Trim() == "0")
             {
 
-                 if (Convert.ToString(dbobj.dbManager.Parameters[13].Value.ToString().Trim()) != "")
+                 if (dbobj.dbManager.Parameters[13].Value.ToString().Trim() != "")
                 {
-                    sampleid = Convert.ToInt32(Convert.ToString(dbobj.dbManager.Parameters[13].Value.ToString().Trim()));
+                    sampleid = Convert.ToInt32(dbobj.dbManager.Parameters[13].Value.ToString().Trim());
                 }
-                if (Convert.ToString(dbobj.dbManager.Parameters[14].Value.ToString().Trim()) != "")
+                if (dbobj.dbManager.Parameters[14].Value.ToString().Trim() != "")
                 {
                     Reason = dbobj.dbManager.Parameters[14].Value.ToString().Trim();
                 }
@@ -1747,7 +1747,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
             dbobj.dbManager.AddParameters(0, "@flag", 3, ParameterDirection.Input);
             dbobj.dbManager.AddParameters(1, "@TestID", 0, ParameterDirection.Input);
             dbobj.dbManager.AddParameters(2, "@TestedDate", DateTime.Now, ParameterDirection.Input);
-            dbobj.dbManager.AddParameters(3, "@ItemID", Convert.ToInt32(ItemID), ParameterDirection.Input);
+            dbobj.dbManager.AddParameters(3, "@ItemID", ItemID, ParameterDirection.Input);
             dbobj.dbManager.AddParameters(4, "@Result", "", ParameterDirection.Input);
             dbobj.dbManager.AddParameters(5, "@Remark", "", ParameterDirection.Input);
             dbobj.dbManager.AddParameters(6, "@Assignedto", 0, ParameterDirection.Input);
@@ -1757,7 +1757,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
             dbobj.dbManager.AddParameters(10, "@OutParaID", "inoutparam", ParameterDirection.Output, 150);
             dbobj.dbManager.AddParameters(11, "@OutParaTable", "inoutparam", ParameterDirection.Output, 150);
             dbobj.dbManager.ExecuteNonQuery(CommandType.StoredProcedure, "sp_tbSampleTest");
-            if (Convert.ToString(dbobj.dbManager.Parameters[9].Value.ToString().Trim()) == "1" && Convert.ToString(dbobj.dbManager.Parameters[10].Value.ToString().Trim()) != "")
+            if (dbobj.dbManager.Parameters[9].Value.ToString().Trim() == "1" && dbobj.dbManager.Parameters[10].Value.ToString().Trim() != "")
             {
                 TestID = Convert.ToInt32(dbobj.dbManager.Parameters[10].Value.ToString().Trim());
             }
@@ -1790,9 +1790,9 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                         // The quantity box IDs must keep exactly one underscore, followed by a
                         // numeric category ID. Without it, ser[1] is out of range or
                         // Convert.ToInt16 throws.
-                        if (Convert.ToInt16(ser[1].ToString()) == Convert.ToInt32(dtRemovePara.Rows[a]["TestCatID"]))
+                        if (Convert.ToInt16(ser[1]) == Convert.ToInt32(dtRemovePara.Rows[a]["TestCatID"]))
                         {
-                            Qty = Convert.ToInt16(ser[1].ToString());
+                            Qty = Convert.ToInt16(ser[1]);
                             if (txtmechanical.Text != "" && Qty == Convert.ToInt32(dtRemovePara.Rows[a]["TestCatID"]))
                             {
                                 // Convert.ToInt16 needs the box to hold a whole number from -32768
@@ -1806,9 +1806,9 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                     {
                         string chemicalvalue = txtchemical.ID;
                         string[] ser = chemicalvalue.Split('_');
-                        if (Convert.ToInt16(ser[1].ToString()) == Convert.ToInt32(dtRemovePara.Rows[a]["TestCatID"]))
+                        if (Convert.ToInt16(ser[1]) == Convert.ToInt32(dtRemovePara.Rows[a]["TestCatID"]))
                         {
-                            Qty = Convert.ToInt16(ser[1].ToString());
+                            Qty = Convert.ToInt16(ser[1]);
                             if (txtchemical.Text != "" && Qty == Convert.ToInt32(dtRemovePara.Rows[a]["TestCatID"]))
                             {
                                 Quantity = Convert.ToInt16(txtchemical.Text);
@@ -1820,9 +1820,9 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                     {
                         string microvalue = txtmicro.ID;
                         string[] ser = microvalue.Split('_');
-                        if (Convert.ToInt16(ser[1].ToString()) == Convert.ToInt32(dtRemovePara.Rows[a]["TestCatID"]))
+                        if (Convert.ToInt16(ser[1]) == Convert.ToInt32(dtRemovePara.Rows[a]["TestCatID"]))
                         {
-                            Qty = Convert.ToInt16(ser[1].ToString());
+                            Qty = Convert.ToInt16(ser[1]);
                             if (txtmicro.Text != "" && Qty == Convert.ToInt32(dtRemovePara.Rows[a]["TestCatID"]))
                             {
                                 Quantity = Convert.ToInt16(txtmicro.Text);
@@ -1834,9 +1834,9 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                     {
                         string metalvalue = txtmetal.ID;
                         string[] ser = metalvalue.Split('_');
-                        if (Convert.ToInt16(ser[1].ToString()) == Convert.ToInt32(dtRemovePara.Rows[a]["TestCatID"]))
+                        if (Convert.ToInt16(ser[1]) == Convert.ToInt32(dtRemovePara.Rows[a]["TestCatID"]))
                         {
-                            Qty = Convert.ToInt16(ser[1].ToString());
+                            Qty = Convert.ToInt16(ser[1]);
                             if (txtmetal.Text != "" && Qty == Convert.ToInt32(dtRemovePara.Rows[a]["TestCatID"]))
                             {
                                 Quantity = Convert.ToInt16(txtmetal.Text);
@@ -1848,9 +1848,9 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                     {
                         string corrvalue = txtcorr.ID;
                         string[] ser = corrvalue.Split('_');
-                        if (Convert.ToInt16(ser[1].ToString()) == Convert.ToInt32(dtRemovePara.Rows[a]["TestCatID"]))
+                        if (Convert.ToInt16(ser[1]) == Convert.ToInt32(dtRemovePara.Rows[a]["TestCatID"]))
                         {
-                            Qty = Convert.ToInt16(ser[1].ToString());
+                            Qty = Convert.ToInt16(ser[1]);
                             if (txtcorr.Text != "" && Qty == Convert.ToInt32(dtRemovePara.Rows[a]["TestCatID"]))
                             {
                                 Quantity = Convert.ToInt16(txtcorr.Text);
@@ -1888,9 +1888,9 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                         dbobj.dbManager.CreateParameters(11);
                         dbobj.dbManager.AddParameters(0, "@flag", 21, ParameterDirection.Input);
                         dbobj.dbManager.AddParameters(1, "@TestID", TestID, ParameterDirection.Input);
-                        dbobj.dbManager.AddParameters(2, "@ItemID", Convert.ToInt32(ItemID), ParameterDirection.Input);
+                        dbobj.dbManager.AddParameters(2, "@ItemID", ItemID, ParameterDirection.Input);
                         dbobj.dbManager.AddParameters(3, "@ParaID", Convert.ToInt32(dtRemovePara.Rows[a]["ParaID"]), ParameterDirection.Input);
-                        dbobj.dbManager.AddParameters(4, "@TestTypeID", Convert.ToInt32(Convert.ToInt32(dtRemovePara.Rows[a]["TestTypeID"])), ParameterDirection.Input);
+                        dbobj.dbManager.AddParameters(4, "@TestTypeID", Convert.ToInt32(dtRemovePara.Rows[a]["TestTypeID"]), ParameterDirection.Input);
                         dbobj.dbManager.AddParameters(5, "@SampleIterationNo", 0, ParameterDirection.Input);
                         dbobj.dbManager.AddParameters(6, "@Result", "", ParameterDirection.Input);
                         dbobj.dbManager.AddParameters(7, "@Remark", "", ParameterDirection.Input);
@@ -1907,9 +1907,9 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                             dbobj.dbManager.CreateParameters(11);
                             dbobj.dbManager.AddParameters(0, "@flag", 18, ParameterDirection.Input);
                             dbobj.dbManager.AddParameters(1, "@TestID", TestID, ParameterDirection.Input);
-                            dbobj.dbManager.AddParameters(2, "@ItemID", Convert.ToInt32(ItemID), ParameterDirection.Input);
+                            dbobj.dbManager.AddParameters(2, "@ItemID", ItemID, ParameterDirection.Input);
                             dbobj.dbManager.AddParameters(3, "@ParaID", Convert.ToInt32(dtRemovePara.Rows[a]["ParaID"]), ParameterDirection.Input);
-                            dbobj.dbManager.AddParameters(4, "@TestTypeID", Convert.ToInt32(Convert.ToInt32(dtRemovePara.Rows[a]["TestTypeID"])), ParameterDirection.Input);
+                            dbobj.dbManager.AddParameters(4, "@TestTypeID", Convert.ToInt32(dtRemovePara.Rows[a]["TestTypeID"]), ParameterDirection.Input);
                             dbobj.dbManager.AddParameters(5, "@SampleIterationNo", Convert.ToInt32(Quantity1), ParameterDirection.Input);
                             dbobj.dbManager.AddParameters(6, "@Result", "", ParameterDirection.Input);
                             dbobj.dbManager.AddParameters(7, "@Remark", "", ParameterDirection.Input);
@@ -1931,10 +1931,10 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                 dbobj.dbManager.CreateParameters(11);
                                 dbobj.dbManager.AddParameters(0, "@flag", 9, ParameterDirection.Input);
                                 dbobj.dbManager.AddParameters(1, "@TestID", TestID, ParameterDirection.Input);
-                                dbobj.dbManager.AddParameters(2, "@ItemID", Convert.ToInt32(ItemID), ParameterDirection.Input);
+                                dbobj.dbManager.AddParameters(2, "@ItemID", ItemID, ParameterDirection.Input);
                                 dbobj.dbManager.AddParameters(3, "@ParaID", Convert.ToInt32(dtRemovePara.Rows[a]["ParaID"]), ParameterDirection.Input);
                                 dbobj.dbManager.AddParameters(4, "@TestTypeID", Convert.ToInt32(dtRemovePara.Rows[a]["TestTypeID"]), ParameterDirection.Input);
-                                dbobj.dbManager.AddParameters(5, "@SampleIterationNo", Convert.ToInt32(v), ParameterDirection.Input);
+                                dbobj.dbManager.AddParameters(5, "@SampleIterationNo", v, ParameterDirection.Input);
                                 dbobj.dbManager.AddParameters(6, "@Result", "", ParameterDirection.Input);
                                 dbobj.dbManager.AddParameters(7, "@Remark", "", ParameterDirection.Input);
                                 dbobj.dbManager.AddParameters(8, "@ResultId", 0, ParameterDirection.Output);
@@ -1969,9 +1969,9 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                     {
                         string mechvalue = txtmechanical.ID;
                         string[] ser = mechvalue.Split('_');
-                        if (Convert.ToInt16(ser[1].ToString()) == Convert.ToInt32(dt.Rows[v]["TestCatID"]))
+                        if (Convert.ToInt16(ser[1]) == Convert.ToInt32(dt.Rows[v]["TestCatID"]))
                         {
-                            Qty = Convert.ToInt16(ser[1].ToString());
+                            Qty = Convert.ToInt16(ser[1]);
                             if (txtmechanical.Text != "" && Qty == Convert.ToInt32(dt.Rows[v]["TestCatID"]))
                             {
                                 Quantity = Convert.ToInt16(txtmechanical.Text);
@@ -1982,9 +1982,9 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                     {
                         string chemicalvalue = txtchemical.ID;
                         string[] ser = chemicalvalue.Split('_');
-                        if (Convert.ToInt16(ser[1].ToString()) == Convert.ToInt32(dt.Rows[v]["TestCatID"]))
+                        if (Convert.ToInt16(ser[1]) == Convert.ToInt32(dt.Rows[v]["TestCatID"]))
                         {
-                            Qty = Convert.ToInt16(ser[1].ToString());
+                            Qty = Convert.ToInt16(ser[1]);
                             if (txtchemical.Text != "" && Qty == Convert.ToInt32(dt.Rows[v]["TestCatID"]))
                             {
                                 Quantity = Convert.ToInt16(txtchemical.Text);
@@ -1996,9 +1996,9 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                     {
                         string microvalue = txtmicro.ID;
                         string[] ser = microvalue.Split('_');
-                        if (Convert.ToInt16(ser[1].ToString()) == Convert.ToInt32(dt.Rows[v]["TestCatID"]))
+                        if (Convert.ToInt16(ser[1]) == Convert.ToInt32(dt.Rows[v]["TestCatID"]))
                         {
-                            Qty = Convert.ToInt16(ser[1].ToString());
+                            Qty = Convert.ToInt16(ser[1]);
                             if (txtmicro.Text != "" && Qty == Convert.ToInt32(dt.Rows[v]["TestCatID"]))
                             {
                                 Quantity = Convert.ToInt16(txtmicro.Text);
@@ -2010,9 +2010,9 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                     {
                         string metalvalue = txtmetal.ID;
                         string[] ser = metalvalue.Split('_');
-                        if (Convert.ToInt16(ser[1].ToString()) == Convert.ToInt32(dt.Rows[v]["TestCatID"]))
+                        if (Convert.ToInt16(ser[1]) == Convert.ToInt32(dt.Rows[v]["TestCatID"]))
                         {
-                            Qty = Convert.ToInt16(ser[1].ToString());
+                            Qty = Convert.ToInt16(ser[1]);
                             if (txtmetal.Text != "" && Qty == Convert.ToInt32(dt.Rows[v]["TestCatID"]))
                             {
                                 Quantity = Convert.ToInt16(txtmetal.Text);
@@ -2024,9 +2024,9 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                     {
                         string corrvalue = txtcorr.ID;
                         string[] ser = corrvalue.Split('_');
-                        if (Convert.ToInt16(ser[1].ToString()) == Convert.ToInt32(dt.Rows[v]["TestCatID"]))
+                        if (Convert.ToInt16(ser[1]) == Convert.ToInt32(dt.Rows[v]["TestCatID"]))
                         {
-                            Qty = Convert.ToInt16(ser[1].ToString());
+                            Qty = Convert.ToInt16(ser[1]);
                             if (txtcorr.Text != "" && Qty == Convert.ToInt32(dt.Rows[v]["TestCatID"]))
                             {
                                 Quantity = Convert.ToInt16(txtcorr.Text);
@@ -2071,7 +2071,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                         dbobj.dbManager.CreateParameters(12);
                         dbobj.dbManager.AddParameters(0, "@flag", 3, ParameterDirection.Input);
                         dbobj.dbManager.AddParameters(1, "@TestMethodID", "0", ParameterDirection.Input);
-                        dbobj.dbManager.AddParameters(2, "@TestID", Convert.ToInt32(TestID), ParameterDirection.Input);
+                        dbobj.dbManager.AddParameters(2, "@TestID", TestID, ParameterDirection.Input);
                         dbobj.dbManager.AddParameters(3, "@TestTypeId", Convert.ToInt32(dt.Rows[v]["TestTypeID"]), ParameterDirection.Input);
                         dbobj.dbManager.AddParameters(4, "@Remark", "", ParameterDirection.Input);
                         dbobj.dbManager.AddParameters(5, "@UserID", "0", ParameterDirection.Input);
@@ -2112,9 +2112,9 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                             dbobj.dbManager.CreateParameters(11);
                             dbobj.dbManager.AddParameters(0, "@flag", 18, ParameterDirection.Input);
                             dbobj.dbManager.AddParameters(1, "@TestID", TestID, ParameterDirection.Input);
-                            dbobj.dbManager.AddParameters(2, "@ItemID", Convert.ToInt32(ItemID), ParameterDirection.Input);
+                            dbobj.dbManager.AddParameters(2, "@ItemID", ItemID, ParameterDirection.Input);
                             dbobj.dbManager.AddParameters(3, "@ParaID", Convert.ToInt32(dt.Rows[v]["ParaID"]), ParameterDirection.Input);
-                            dbobj.dbManager.AddParameters(4, "@TestTypeID", Convert.ToInt32(Convert.ToInt32(dt.Rows[v]["TestTypeID"])), ParameterDirection.Input);
+                            dbobj.dbManager.AddParameters(4, "@TestTypeID", Convert.ToInt32(dt.Rows[v]["TestTypeID"]), ParameterDirection.Input);
                             dbobj.dbManager.AddParameters(5, "@SampleIterationNo", Convert.ToInt32(Quantity1), ParameterDirection.Input);
                             dbobj.dbManager.AddParameters(6, "@Result", "", ParameterDirection.Input);
                             dbobj.dbManager.AddParameters(7, "@Remark", "", ParameterDirection.Input);
@@ -2135,10 +2135,10 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                 dbobj.dbManager.CreateParameters(11);
                                 dbobj.dbManager.AddParameters(0, "@flag", 1, ParameterDirection.Input);
                                 dbobj.dbManager.AddParameters(1, "@TestID", TestID, ParameterDirection.Input);
-                                dbobj.dbManager.AddParameters(2, "@ItemID", Convert.ToInt32(ItemID), ParameterDirection.Input);
+                                dbobj.dbManager.AddParameters(2, "@ItemID", ItemID, ParameterDirection.Input);
                                 dbobj.dbManager.AddParameters(3, "@ParaID", Convert.ToInt32(dt.Rows[v]["ParaID"]), ParameterDirection.Input);
-                                dbobj.dbManager.AddParameters(4, "@TestTypeID", Convert.ToInt32(Convert.ToInt32(dt.Rows[v]["TestTypeID"])), ParameterDirection.Input);
-                                dbobj.dbManager.AddParameters(5, "@SampleIterationNo", Convert.ToInt32(w), ParameterDirection.Input);
+                                dbobj.dbManager.AddParameters(4, "@TestTypeID", Convert.ToInt32(dt.Rows[v]["TestTypeID"]), ParameterDirection.Input);
+                                dbobj.dbManager.AddParameters(5, "@SampleIterationNo", w, ParameterDirection.Input);
                                 dbobj.dbManager.AddParameters(6, "@Result", "", ParameterDirection.Input);
                                 dbobj.dbManager.AddParameters(7, "@Remark", "", ParameterDirection.Input);
                                 dbobj.dbManager.AddParameters(8, "@ResultId", 0, ParameterDirection.Output);
@@ -2285,7 +2285,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                     dbobj.dbManager.Open();
                     dbobj.dbManager.CreateParameters(9);
                     dbobj.dbManager.AddParameters(0, "@flag", 9, ParameterDirection.Input);
-                    dbobj.dbManager.AddParameters(1, "@SpecimenId", Convert.ToInt32(ItemID), ParameterDirection.Input);
+                    dbobj.dbManager.AddParameters(1, "@SpecimenId", ItemID, ParameterDirection.Input);
                     dbobj.dbManager.AddParameters(2, "@SpecimenNm", "temp", ParameterDirection.Input);
                     dbobj.dbManager.AddParameters(3, "@SpecimenDesc", "", ParameterDirection.Input);
                     dbobj.dbManager.AddParameters(4, "@TestType", 2, ParameterDirection.Input);
@@ -2326,7 +2326,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                 dbobj.dbManager.CreateParameters(7);
                 dbobj.dbManager.AddParameters(0, "@flag", 8, ParameterDirection.Input);
                 dbobj.dbManager.AddParameters(1, "@SpecID", 0, ParameterDirection.Input);
-                dbobj.dbManager.AddParameters(2, "@SpecNm", Convert.ToString(txteditSpecification.Text.Trim()), ParameterDirection.Input);
+                dbobj.dbManager.AddParameters(2, "@SpecNm", txteditSpecification.Text.Trim(), ParameterDirection.Input);
                 dbobj.dbManager.AddParameters(3, "@SpecDescription", "", ParameterDirection.Input);
                 dbobj.dbManager.AddParameters(4, "@ResultId", 0, ParameterDirection.Output);
                 dbobj.dbManager.AddParameters(5, "@OutParaID", "inoutparam", ParameterDirection.Output, 150);
@@ -2348,7 +2348,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                     dbobj.dbManager.AddParameters(3, "@TestTypeID", 0, ParameterDirection.Input);
                     // ListItem.ToString returns the item's Text. Both text and value are GradeCode
                     // here, so the code is what gets sent.
-                    dbobj.dbManager.AddParameters(4, "@GradeCode", Convert.ToString((object)ddleditGrade.SelectedItem), ParameterDirection.Input);
+                    dbobj.dbManager.AddParameters(4, "@GradeCode", Convert.ToString(ddleditGrade.SelectedItem), ParameterDirection.Input);
                     dbobj.dbManager.AddParameters(5, "@GradeDescription", "", ParameterDirection.Input);
                     dbobj.dbManager.AddParameters(6, "@ResultId", 0, ParameterDirection.Output);
                     dbobj.dbManager.AddParameters(7, "@OutParaID", "inoutparam", ParameterDirection.Output, 150);
@@ -2584,7 +2584,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                 dbobj.dbManager.AddParameters(1, "@GradeID", 0, ParameterDirection.Input);
                 dbobj.dbManager.AddParameters(2, "@SpecID", Convert.ToInt16(speceditid), ParameterDirection.Input);
                 dbobj.dbManager.AddParameters(3, "@TestTypeID", 0, ParameterDirection.Input);
-                dbobj.dbManager.AddParameters(4, "@GradeCode", Convert.ToString((object)ddleditGrade.SelectedItem), ParameterDirection.Input);
+                dbobj.dbManager.AddParameters(4, "@GradeCode", Convert.ToString(ddleditGrade.SelectedItem), ParameterDirection.Input);
                 dbobj.dbManager.AddParameters(5, "@GradeDescription", "", ParameterDirection.Input);
                 dbobj.dbManager.AddParameters(6, "@ResultId", 0, ParameterDirection.Output);
                 dbobj.dbManager.AddParameters(7, "@OutParaID", "inoutparam", ParameterDirection.Output, 150);
