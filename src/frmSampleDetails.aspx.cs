@@ -531,8 +531,7 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
         ds1 = dbobj.dbManager.ExecuteDataSet(CommandType.StoredProcedure, "sp_tbGradeMaster");
         dbobj.dbManager.Close();
         dbobj.dbManager.Dispose();
-        int isgradeavaiable = ds1.Tables[0].Rows.Count;
-        if (isgradeavaiable > 0)
+        if (ds1.Tables[0].Rows.Count > 0)
         {
             return true;
         }
@@ -924,7 +923,6 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                                 tdcattree.Visible = false;
                                             }
                                             trv.Visible = false;
-                                            trv.Visible = false;
                                         }
                                         // Each matched item row is deleted and accepted at once,
                                         // so a later pass over the same index reads the row that
@@ -944,7 +942,6 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                             tdcattree.Visible = false;
                                         }
                                         trv.Visible = false;
-                                        trv.Visible = false;
                                     }
                                 }
                             }
@@ -959,7 +956,6 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                 {
                                     tdcattree.Visible = false;
                                 }
-                                trv.Visible = false;
                                 trv.Visible = false;
                             }
                         }
@@ -1052,7 +1048,6 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                 {
                     tdcattree.Visible = false;
                 }
-                trv.Visible = false;
                 trv.Visible = false;
             }
            
@@ -2548,7 +2543,6 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                             tdcattree.Visible = false;
                                         }
                                         trv.Visible = false;
-                                        trv.Visible = false;
 
                                     }
                                 }
@@ -2566,7 +2560,6 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                             {
                                 tdcattree.Visible = false;
                             }
-                            trv.Visible = false;
                             trv.Visible = false;
 
 
@@ -2706,7 +2699,6 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                             tdcattree.Visible = false;
                                         }
                                         trv.Visible = false;
-                                        trv.Visible = false;
                                     }
 
                                 }
@@ -2725,7 +2717,6 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                             {
                                 tdcattree.Visible = false;
                             }
-                            trv.Visible = false;
                             trv.Visible = false;
                         }
                     }
@@ -2993,7 +2984,6 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                                             tdcattree.Visible = false;
                                         }
                                         trv.Visible = false;
-                                        trv.Visible = false;
                                     
                                 }
                             }
@@ -3011,7 +3001,6 @@ public partial class MasterForms_frmSampleDetails : System.Web.UI.Page
                         {
                             tdcattree.Visible = false;
                         }
-                        trv.Visible = false;
                         trv.Visible = false;
                     }
                 }
